@@ -74,5 +74,19 @@ namespace SharedUtilities.Tests
             Assert.Equal("DirectoryCopy", (string?)progress["SubOperation"]);
             Assert.Equal("Complete", (string?)progress["CopyStatus"]);
         }
+
+        [Fact]
+        public void TryCopyDirectoryKeepsExistingFilesWhenNotOverwriting()
+        {
+            WriteFile(Path.Combine("source", "a.txt"), "new");
+            WriteFile(Path.Combine("source", "sub", "b.txt"), "new");
+            var keptTopPath = WriteFile(Path.Combine("destination", "a.txt"), "old");
+            var keptSubPath = WriteFile(Path.Combine("destination", "sub", "b.txt"), "old");
+
+            Assert.True(new CopyHandler(Path.Combine(TempPath, "source"), Path.Combine(TempPath, "destination"), false, false, ProgressTracker).TryCopyDirectory(true));
+
+            Assert.Equal("old", File.ReadAllText(keptTopPath));
+            Assert.Equal("old", File.ReadAllText(keptSubPath));
+        }
     }
 }

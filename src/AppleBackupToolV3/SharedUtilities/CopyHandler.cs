@@ -224,7 +224,7 @@ namespace SharedUtilities
                 foreach (var file in files)
                 {
                     string targetFilePath = Path.Combine(DestinationPath, file.Name);
-                    var copyHandler = new CopyHandler(file.FullName, targetFilePath, true, false, ProgressTracker);
+                    var copyHandler = new CopyHandler(file.FullName, targetFilePath, Overwrite, VerifyCopy, ProgressTracker);
                     if (!copyHandler.TryCopy()) continue;
                     progressDict.AddOrUpdate("FilesCopied", ++filesCopied);
                 }
@@ -240,7 +240,7 @@ namespace SharedUtilities
                     foreach (var subDir in subDirs)
                     {
                         string newDestinationDir = Path.Combine(DestinationPath, subDir.Name);
-                        var copyHandler = new CopyHandler(subDir.FullName, newDestinationDir, true, false, ProgressTracker);
+                        var copyHandler = new CopyHandler(subDir.FullName, newDestinationDir, Overwrite, VerifyCopy, ProgressTracker);
 
                         if (!copyHandler.TryCopyDirectory(true)) continue;
 
