@@ -109,7 +109,7 @@ namespace SharedUtilities
                         {
                             destinationStream.Write(buffer, 0, bytesRead);
                             copiedLength += bytesRead;
-                            double percentageComplete = ((double)copiedLength / (double)totalLength) * 100;
+                            double percentageComplete = ((double)copiedLength / totalLength) * 100;
                             var copyStatus = percentageComplete == 100 ? "Complete" : "InProgress";
                             progressDict.AddOrUpdate("CopyStatus", copyStatus);
                             progressDict.AddOrUpdate("CopiedLength", copiedLength);

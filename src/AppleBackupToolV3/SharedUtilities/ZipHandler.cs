@@ -83,7 +83,7 @@ namespace SharedUtilities
                             {
                                 destinationStream.Write(buffer, 0, bytesRead);
                                 copiedLength += bytesRead;
-                                double percentageComplete = ((double)copiedLength / (double)sourceStream.Length) * 100;
+                                double percentageComplete = ((double)copiedLength / sourceStream.Length) * 100;
                                 progressTracker.SubOperation = "ZippingFile";
                                 compressingUpdateDict.AddOrUpdate("SourcePath", sourceFilePath);
                                 compressingUpdateDict.AddOrUpdate("ZipEntryName", zipEntryName);
@@ -99,7 +99,7 @@ namespace SharedUtilities
                             createUpdateDict.AddOrUpdate("TotalFileCount", sourceFilePaths.Count());
                             createUpdateDict.AddOrUpdate("FilesProcessed", $"{++fileProcessedCount}/{sourceFilePaths.Count()}");
                             createUpdateDict.AddOrUpdate("ZipCreationStatus", fileProcessedCount == sourceFilePaths.Count() ? "Complete" : "InProgress");
-                            createUpdateDict.AddOrUpdate("PercentageComplete", $"{((double)fileProcessedCount / (double)sourceFilePaths.Count()) * 100:f2}");
+                            createUpdateDict.AddOrUpdate("PercentageComplete", $"{((double)fileProcessedCount / sourceFilePaths.Count()) * 100:f2}");
                             progressTracker.UpdateProgress(createUpdateDict);
                         }
                     }
