@@ -8,7 +8,7 @@ namespace SharedUtilities
         {
             var stopService = new ProcessStartInfo()
             {
-                FileName = $"net",
+                FileName = "net",
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
@@ -18,7 +18,7 @@ namespace SharedUtilities
             };
             var startService = new ProcessStartInfo()
             {
-                FileName = $"net",
+                FileName = "net",
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,

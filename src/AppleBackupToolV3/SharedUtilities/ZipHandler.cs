@@ -9,12 +9,12 @@ namespace SharedUtilities
             if (progressTracker == null) return false;
             if (string.IsNullOrEmpty(sourceDirectoryPath))
             {
-                progressTracker.UpdateProgress("Error", $"No source input directory was provided");
+                progressTracker.UpdateProgress("Error", "No source input directory was provided");
                 return false;
             }
             if (string.IsNullOrEmpty(destinationPath))
             {
-                progressTracker.UpdateProgress("Error", $"No output path was provided");
+                progressTracker.UpdateProgress("Error", "No output path was provided");
                 return false;
             }
             try
