@@ -29,7 +29,7 @@ namespace SharedUtilities
             {
                 progressTracker.UpdateProgress("Error", e.Message);
                 return false;
-            };
+            }
             try
             {
                 var outputDir = Path.GetDirectoryName(destinationPath) ?? "";
