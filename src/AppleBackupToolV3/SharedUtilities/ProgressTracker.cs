@@ -130,7 +130,7 @@ namespace SharedUtilities
         public void UpdateProgressPercentage(Dictionary<string, double> subProcessesProgressDict)
         {
             if (subProcessesProgressDict == null || subProcessesProgressDict.Count == 0) return;
-            if (subProcessesProgressDict.Values.All(x => x == 0.0f)) return;
+            if (subProcessesProgressDict.Values.All(x => x == 0.0)) return;
 
             // Filter out no-data values 
             var dataOnlyDict = subProcessesProgressDict.Where(x => x.Value > 0).ToDictionary(x => x.Key, x => x.Value);
